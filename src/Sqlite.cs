@@ -211,9 +211,9 @@ namespace Team.Sql
             {
                 foreach (var param in where)
                 {
-                    // Where keys share the "@" prefix with data keys, so a column that is both set
-                    // and filtered on gives two parameters with the same name.
-                    cmd.Parameters.Add(new SQLiteParameter("@" + param.Key, param.Value));
+                    // Where parameters use a "@WHERE_" prefix so a column both set and filtered on
+                    // gets two distinct parameters.
+                    cmd.Parameters.Add(new SQLiteParameter("@WHERE_" + param.Key, param.Value));
                 }
             }
             var rows = cmd.ExecuteNonQuery();
@@ -242,8 +242,8 @@ namespace Team.Sql
                 foreach (var o in where)
                 {
                     i++;
-                    // Conditions are joined with AND; {id,k} gives " WHERE id = @id AND k = @k".
-                    query += i < where.Count ? o.Key + " = @" + o.Key + " AND " : o.Key + " = @" + o.Key;
+                    // Conditions are joined with AND; {id,k} gives " WHERE id = @WHERE_id AND k = @WHERE_k".
+                    query += i < where.Count ? o.Key + " = @WHERE_" + o.Key + " AND " : o.Key + " = @WHERE_" + o.Key;
                 }
             }
 
