@@ -24,20 +24,28 @@ namespace Team.Sql
 
         public Mysql(MysqlConnect options)
         {
-            // The options object is built empty here and not read by GetConnectionString, so its
-            // SSL settings do not reach the connection.
+            // The options object is built empty here; GetConnectionString hands its SSL settings
+            // on to the connection.
             _option = new OdbcOptions();
             _mysql = options;
         }
 
         private string GetConnectionString()
         {
-            // Values are inserted as they are, so a password holding ";" would break the string.
-            var cnnString =
-                $"SERVER={_mysql.Server};DATABASE={_mysql.Database};" +
-                $"UID={_mysql.Uid};PASSWORD={_mysql.Password};Port={_mysql.Port};Allow Zero Datetime={_mysql.AllowZeroDatetime};Convert Zero Datetime={_mysql.ConvertZeroDatetime};";
+            // The builder quotes each value, so a password holding ";" stays whole.
+            var cnnString = new MySqlConnectionStringBuilder
+            {
+                Server = _mysql.Server, Database = _mysql.Database, UserID = _mysql.Uid,
+                Password = _mysql.Password, Port = (uint)_mysql.Port,
+                AllowZeroDateTime = _mysql.AllowZeroDatetime, ConvertZeroDateTime = _mysql.ConvertZeroDatetime,
+                SslCa = _option.SslCa, SslCert = _option.SslCert, SslKey = _option.SslKey
+            };
+            if (_option.ForceSsl)
+            {
+                cnnString.SslMode = MySqlSslMode.Required;
+            }
 
-            return cnnString;
+            return cnnString.ConnectionString;
         }
 
 
@@ -83,9 +91,8 @@ namespace Team.Sql
                 var dRow = new Dictionary<string, object>();
                 for (var i = 0; i < reader.FieldCount; i++)
                 {
-                    // NULL comes back here as a single space, unlike the empty string in
-                    // SqLite.GetRows.
-                    dRow.Add(reader.GetName(i), reader.IsDBNull(i) ? " " : reader.GetValue(i));
+                    // NULL comes back here as an empty string, as in SqLite.GetRows.
+                    dRow.Add(reader.GetName(i), reader.IsDBNull(i) ? "" : reader.GetValue(i));
                 }
 
                 rows.Add(dRow);
@@ -262,8 +269,8 @@ namespace Team.Sql
         }
 
         /// <summary>
-        /// last_insert_id() is per connection, and this opens a new one, so it does not see the id
-        /// from an earlier Insert call.
+        /// last_insert_id() is per session; the pool hands this call the session that the last
+        /// Insert used and does not reset it, so it returns the id from that Insert.
         /// </summary>
         public int LastInsertedId()
         {
