@@ -19,9 +19,11 @@ namespace Team.Sql
         /// </summary>
         private string GetConnectionString()
         {
-            // The database path is inserted unescaped, so a path containing a semicolon would
-            // split into extra connection settings.
-            return string.Format("Data Source={0};Pooling=true;CacheSize=4000;DefaultTimeout=100;Version=3",_db);
+            // Firebird's embedded engine opens the file itself; it asks for no password.
+            return new FbConnectionStringBuilder
+            {
+                Database = _db, ServerType = FbServerType.Embedded, UserID = "SYSDBA", ClientLibrary = "fbclient"
+            }.ConnectionString;
         }
 
         /// <summary>
@@ -65,7 +67,7 @@ namespace Team.Sql
         /// </summary>
         /// <param name="queries">Queries to execute</param>
         /// <returns>Affect rows</returns>
-        public int QueryWithTransaction(IEnumerable<SqliteQuery> queries)
+        public int QueryWithTransaction(IEnumerable<FireBirdQuery> queries)
         {
             using (var conn = new FbConnection(GetConnectionString()))
             {
@@ -246,7 +248,7 @@ namespace Team.Sql
         /// </summary>
         /// <param name="table">Table name</param>
         /// <param name="data">Data to insert</param>
-        /// <param name="ignoreDoublicate">True for doing INSERT OR IGNORE. Default: TRUE</param>
+        /// <param name="ignoreDoublicate">True to skip a row that breaks a constraint and return 0. Default: TRUE</param>
         /// <returns>Affected rows</returns>
         public int Insert(string table, Dictionary<string, object> data, bool ignoreDoublicate = true)
         {
@@ -254,7 +256,7 @@ namespace Team.Sql
             {
                 // The statement is built from the same keys that are bound below, so every key in
                 // data must be a valid column name and also appear as a parameter.
-                using (var cmd = new FbCommand(BuildInsertQuery(table, data, ignoreDoublicate), conn))
+                using (var cmd = new FbCommand(BuildInsertQuery(table, data), conn))
                 {
                     conn.Open();
                     cmd.CommandTimeout = 120;
@@ -266,10 +268,18 @@ namespace Team.Sql
                         cmd.Parameters.Add(new FbParameter("@" + item.Key, item.Value));
                     }
 
-                    var result = cmd.ExecuteNonQuery();
-                    conn.Close();
+                    try
+                    {
+                        var result = cmd.ExecuteNonQuery();
+                        conn.Close();
 
-                    return result;
+                        return result;
+                    }
+                    catch (FbException e) when (ignoreDoublicate && e.SQLSTATE == "23000")
+                    {
+                        // Firebird has no OR IGNORE, so a duplicate key is skipped here instead.
+                        return 0;
+                    }
                 }
             }
         }
@@ -302,9 +312,9 @@ namespace Team.Sql
                     {
                         foreach (var item in where)
                         {
-                            // The where keys share the parameter namespace with data, so a column
-                            // present in both maps gets two parameters with the same name.
-                            cmd.Parameters.Add(new FbParameter("@" + item.Key, item.Value));
+                            // Where parameters use a "@WHERE_" prefix so a column both set and
+                            // filtered on gets two distinct parameters.
+                            cmd.Parameters.Add(new FbParameter("@WHERE_" + item.Key, item.Value));
                         }
                     }
 
@@ -353,14 +363,14 @@ namespace Team.Sql
                 {
                     itemsCount++;
                     // Conditions are joined with AND only, for example {id, kind} gives "WHERE id
-                    // = @id AND kind = @kind".
+                    // = @WHERE_id AND kind = @WHERE_kind".
                     if (itemsCount < where.Count)
                     {
-                        result += item.Key + " = @" + item.Key + " AND ";
+                        result += item.Key + " = @WHERE_" + item.Key + " AND ";
                     }
                     else
                     {
-                        result += item.Key + " = @" + item.Key;
+                        result += item.Key + " = @WHERE_" + item.Key;
                     }
                 }
             }
@@ -373,18 +383,15 @@ namespace Team.Sql
         /// </summary>
         /// <param name="table">Table name</param>
         /// <param name="data">Data</param>
-        /// <param name="ignoreDublicates">True if OR IGNORE must be added</param>
         /// <returns>Query</returns>
-        private string BuildInsertQuery(string table, Dictionary<string, object> data, bool ignoreDublicates)
+        private string BuildInsertQuery(string table, Dictionary<string, object> data)
         {
-            // Set to false to produce a plain INSERT.
-            var doublicate = ignoreDublicates ? " OR IGNORE" : "";
-            const string stringQuery = "INSERT {0} INTO {1} ({2}) VALUES (@{3});";
+            const string stringQuery = "INSERT INTO {0} ({1}) VALUES (@{2});";
 
             // Keys are joined with ",@" and the format supplies the first "@", for example keys
             // {a, b} give "(a,b) VALUES (@a,@b)". An empty map yields empty column and value
             // lists.
-            var query = string.Format(stringQuery, doublicate, table, string.Join(",", data.Keys), string.Join(",@", data.Keys));
+            var query = string.Format(stringQuery, table, string.Join(",", data.Keys), string.Join(",@", data.Keys));
 
             return query;
         }
