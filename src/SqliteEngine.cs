@@ -277,7 +277,7 @@ namespace Team.Sql
                     }
                     catch (FbException e) when (ignoreDoublicate && e.SQLSTATE == "23000")
                     {
-                        // Firebird has no OR IGNORE, so a duplicate key is skipped here instead.
+                        // Firebird has no OR IGNORE, so a row breaking a constraint is skipped here instead.
                         return 0;
                     }
                 }
