@@ -22,6 +22,8 @@ namespace Team.Sql
 
         private readonly OdbcOptions _option;
 
+        private int _lastInsertedId;
+
         public Mysql(MysqlConnect options)
         {
             // The options object is built empty here; GetConnectionString hands its SSL settings
@@ -192,6 +194,7 @@ namespace Team.Sql
             }
 
             var rows = cmd.ExecuteNonQuery();
+            _lastInsertedId = (int)cmd.LastInsertedId;
             connection.Close();
             return rows;
         }
@@ -269,25 +272,12 @@ namespace Team.Sql
         }
 
         /// <summary>
-        /// last_insert_id() is per session; the pool hands this call the session that the last
-        /// Insert used and does not reset it, so it returns the id from that Insert.
+        /// Returns the id that the last Insert of this instance got on its own connection, as
+        /// last_insert_id() is per session and a later connection from the pool may be another one.
         /// </summary>
         public int LastInsertedId()
         {
-            using var connection = new MySqlConnection(GetConnectionString());
-            using var cmd = new MySqlCommand("select last_insert_id();", connection);
-            connection.Open();
-            cmd.CommandTimeout = _mysql.TimeOut;
-            var reader = cmd.ExecuteReader();
-            var insertId = 0;
-            while (reader.Read())
-            {
-                insertId = reader.GetInt32(0);
-            }
-
-            reader.Close();
-            connection.Close();
-            return insertId;
+            return _lastInsertedId;
         }
 
         public OdbcOptions Option => _option;

@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Team.Sql.Tests
 {
-    // One class, so these never run in parallel: LastInsertedId reads the pooled session Insert used.
+    // One class, so these never run in parallel: they share table t.
     public class MysqlTests
     {
         private readonly Mysql _db = new Mysql(new MysqlConnect
@@ -40,6 +41,8 @@ namespace Team.Sql.Tests
             CreateTable("id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(20) UNIQUE");
             Assert.Equal(1, _db.Insert("t", new Dictionary<string, object> { { "name", "a" } }));
             Assert.Equal(1, _db.LastInsertedId());
+            // Parallel reads leave more than one idle connection in the pool.
+            Parallel.For(0, 3, i => _db.GetCount("SELECT SLEEP(0.2)"));
             Assert.Equal(1, _db.Insert("t", new Dictionary<string, object> { { "name", "b" } }));
             Assert.Equal(2, _db.LastInsertedId());
 
