@@ -391,9 +391,7 @@ namespace Team.Sql
             // Keys are joined with ",@" and the format supplies the first "@", for example keys
             // {a, b} give "(a,b) VALUES (@a,@b)". An empty map yields empty column and value
             // lists.
-            var query = string.Format(stringQuery, table, string.Join(",", data.Keys), string.Join(",@", data.Keys));
-
-            return query;
+            return string.Format(stringQuery, table, string.Join(",", data.Keys), string.Join(",@", data.Keys));
         }
         
     }

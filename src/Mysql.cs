@@ -265,10 +265,8 @@ namespace Team.Sql
                 ignoreD = "IGNORE";
             }
 
-            var query = "INSERT " + ignoreD + " INTO " + table + "(" + string.Join(",", data.Keys) +
-                        ") VALUES (@" + string.Join(",@", data.Keys) + ");";
-
-            return query;
+            return "INSERT " + ignoreD + " INTO " + table + "(" + string.Join(",", data.Keys) +
+                   ") VALUES (@" + string.Join(",@", data.Keys) + ");";
         }
 
         /// <summary>

@@ -256,10 +256,8 @@ namespace Team.Sql
             // call then returns 0.
             var ignoreD = ignoreDublicates ? " OR IGNORE" : "";
 
-            string query =
+            return
                 $"INSERT {ignoreD} INTO {table} ({String.Join(",", data.Keys)}) VALUES (@{String.Join(",@", data.Keys)});";
-
-            return query;
         }
     }
 }
