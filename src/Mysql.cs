@@ -35,7 +35,7 @@ namespace Team.Sql
         private string GetConnectionString()
         {
             // The builder quotes each value, so a password holding ";" stays whole.
-            var cnnString = new MySqlConnectionStringBuilder
+            var builder = new MySqlConnectionStringBuilder
             {
                 Server = _mysql.Server, Database = _mysql.Database, UserID = _mysql.Uid,
                 Password = _mysql.Password, Port = (uint)_mysql.Port,
@@ -44,10 +44,10 @@ namespace Team.Sql
             };
             if (_option.ForceSsl)
             {
-                cnnString.SslMode = MySqlSslMode.Required;
+                builder.SslMode = MySqlSslMode.Required;
             }
 
-            return cnnString.ConnectionString;
+            return builder.ConnectionString;
         }
 
 
